@@ -83,10 +83,10 @@ namespace Tests
 			Packet bank = new Packet();
 
 			new Thread(new Gate.Gate(url, "key", dir).Run) { IsBackground = true }.Start();
-			bank.MarkupIn("<Packet><In /></Packet>", "Packet");
+			bank.MarkupIn("<Packet><In>\t1</In></Packet>", "Packet");
 			ExternalLoad.Service(null, new ProxySetup(), url, 5000, "Main", "key", "Echo", bank, "Go");
 
-			Assert.Equal("<In /><Done Data=\"Go" + dir + "\" />", bank.MarkupOut(false));
+			Assert.Equal("<In>\t1</In><Done Data=\"Go" + dir + "\" />", bank.MarkupOut(false));
 			Assert.Equal("ExternalLoad.Service - Wrong signature", Assert.Throws<Exception>(() => ExternalLoad.Service(null, new ProxySetup(), url, 5000, "Main", "wrong", "Echo", bank, "Go")).Message);
 		}
 	};

@@ -110,7 +110,7 @@ namespace Library
 	<Command Data=""" + SecurityElement.Escape(off) + @""" />
 	<Parameter>
 		<Bank>
-" + DataBank.MarkupOut(false) + @"		</Bank>
+" + DataBank.MarkupOut(false).Replace("\r", "&#13;").Replace("\t", "&#9;") + @"		</Bank>
 	</Parameter>
 </Data>
 ";
