@@ -34,7 +34,6 @@ namespace Library
 		{
 			string a = string.Empty;
 			string b = a_dir + a_name + ".DLL";
-			string c = a_name + "." + a_name;
 
 			AssemblyResolve resolve = new AssemblyResolve (a_dir);
 
@@ -44,7 +43,7 @@ namespace Library
 			{
 				Assembly A = AssemblyUtility.Get(b);
 
-				Type T = A.GetType(c);
+				Type T = A.GetType(a_name + "." + a_name);
 
 				if (T == null)
 					a = "Cannot find class \"" + a_name + "\" in file \"" + b + "\"";
