@@ -32,8 +32,8 @@ namespace Library
 		}
 		public static void Invoke (string a_dir, string a_name, Packet DataBank, string Action, CallbackExternalAction f_action) 
 		{
-			string a = string.Empty;
-			string b = a_dir + a_name + ".DLL";
+			string error = string.Empty;
+			string file = a_dir + a_name + ".DLL";
 
 			AssemblyResolve resolve = new AssemblyResolve (a_dir);
 
@@ -41,12 +41,12 @@ namespace Library
 
 			try
 			{
-				Assembly A = AssemblyUtility.Get(b);
+				Assembly assembly = AssemblyUtility.Get(file);
 
-				Type T = A.GetType(a_name + "." + a_name);
+				Type T = assembly.GetType(a_name + "." + a_name);
 
 				if (T == null)
-					a = "Cannot find class \"" + a_name + "\" in file \"" + b + "\"";
+					error = "Cannot find class \"" + a_name + "\" in file \"" + file + "\"";
 				else
 				{
 					if (T.BaseType.FullName == "Library.External")
@@ -73,26 +73,26 @@ namespace Library
 							}
 							catch (Exception ex)
 							{
-								a = "Error in class \"" + a_name + "\" (" + Comment.GetValue(U).ToString() + " Version " + VNum.GetValue(U).ToString() + ") {" + ex.GetBaseException().Message + "}";
+								error = "Error in class \"" + a_name + "\" (" + Comment.GetValue(U).ToString() + " Version " + VNum.GetValue(U).ToString() + ") {" + ex.GetBaseException().Message + "}";
 							}
 						}
 						catch (Exception ex)
 						{
-							a = "Cannot make class \"" + a_name + "\" {" + ex.GetBaseException().Message + "}";
+							error = "Cannot make class \"" + a_name + "\" {" + ex.GetBaseException().Message + "}";
 						}
 					}
-					else a = "Class \"" + a_name + "\" was not derived from Library.External";
+					else error = "Class \"" + a_name + "\" was not derived from Library.External";
 				}
 			}
 			catch (Exception ex)
 			{
-				a = "Cannot load file \"" + b + "\" {" + ex.Message + "}";
+				error = "Cannot load file \"" + file + "\" {" + ex.Message + "}";
 			}
 
 			AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler (resolve.EventHandler);
 
-			if (a.Length > 0)
-				throw new Exception("ExternalLoad.Invoke - " + a);
+			if (error.Length > 0)
+				throw new Exception("ExternalLoad.Invoke - " + error);
 		}
 		public static void Service (Form Parent, ProxySetup proxy_setup, string the_url, int the_timeout, string the_gate, string the_key, string the_module, Packet DataBank, string Action)
 		{
@@ -101,12 +101,12 @@ namespace Library
 				// Setup Request
 				
 				string op = "External";
-				string off = the_module + " " + Action;
+				string command = the_module + " " + Action;
 
 				string cmd = @"<Data>
 	<Gate Data=""" + SecurityElement.Escape(the_gate) + @""" />
 	<Service Data=""" + SecurityElement.Escape(op) + @""" />
-	<Command Data=""" + SecurityElement.Escape(off) + @""" />
+	<Command Data=""" + SecurityElement.Escape(command) + @""" />
 	<Parameter>
 		<Bank>
 " + DataBank.MarkupOut(false).Replace("\r", "&#13;").Replace("\t", "&#9;") + @"		</Bank>
